@@ -329,7 +329,7 @@ namespace DCLockoutStatus
         {
             // A zero FILETIME converts to a date in 1601 local time, which shifts to 1600 west of
             // UTC; either way it means the attribute was never set, so it shows as "Never".
-            if (dt.Year == 1600)
+            if (dt.Year < 1602)
                 return "Never";
             else
                 return dt.ToShortDateString() + " " + dt.ToShortTimeString();
