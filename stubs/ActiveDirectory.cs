@@ -12,8 +12,8 @@ namespace ActiveDs
 {
     public interface IADsLargeInteger
     {
-        int HighPart { get; set; }
-        int LowPart { get; set; }
+        int HighPart { get; }
+        int LowPart { get; }
     }
 
     public class LargeInteger : IADsLargeInteger
