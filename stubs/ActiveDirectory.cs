@@ -68,14 +68,15 @@ namespace System.DirectoryServices.ActiveDirectory
             down = (bool?)dc.Attribute("down") ?? false;
 
             foreach (XElement account in dc.Elements("account")) {
-                var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 foreach (XAttribute a in account.Attributes()) {
-                    if (large.Contains(a.Name.LocalName))
-                        values[a.Name.LocalName] = long.Parse(a.Value);
-                    else if (a.Name.LocalName == "badPwdCount")
-                        values[a.Name.LocalName] = int.Parse(a.Value);
+                    string name = a.Name.LocalName;
+                    if (large.Contains(name))
+                        values[name] = long.Parse(a.Value);
+                    else if (name == "badPwdCount")
+                        values[name] = int.Parse(a.Value);
                     else
-                        values[a.Name.LocalName] = a.Value;
+                        values[name] = a.Value;
                 }
                 accounts.Add(values);
             }
@@ -159,7 +160,7 @@ namespace System.DirectoryServices
 
         internal object get(string name)
         {
-            object value = changes.ContainsKey(name) ? changes[name] : account[name];
+            object value = account[name];
             if (!(value is long))
                 return value;
             long n = (long)value;
