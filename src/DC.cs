@@ -198,7 +198,9 @@ namespace DCLockoutStatus
 
             AD_path += user_DN;
             // A fresh DirectoryEntry on every refresh rereads the attributes instead of using
-            // cached values.
+            // cached values; the one it replaces is released first.
+            if (user != null)
+                user.Dispose();
             user = new DirectoryEntry(AD_path);
 
             if (user.Properties.Contains("badPasswordTime")) {

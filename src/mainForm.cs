@@ -93,13 +93,17 @@ namespace DCLockoutStatus
         // look the account up and point every DC at it
         private void select_target()
         {
-            SearchResult found = new DirectorySearcher("(sAMAccountName=" + user_box.Text + ")").FindOne();
+            SearchResult found;
+            using (DirectorySearcher searcher = new DirectorySearcher("(sAMAccountName=" + user_box.Text + ")"))
+                found = searcher.FindOne();
             if (found == null) {
                 MessageBox.Show("Account " + user_box.Text + " not found.");
                 return;
             }
 
-            string dn = (string)found.GetDirectoryEntry().Properties["distinguishedName"].Value;
+            string dn;
+            using (DirectoryEntry entry = found.GetDirectoryEntry())
+                dn = (string)entry.Properties["distinguishedName"].Value;
             foreach (DC dc in dcs)
                 dc.target(user_box.Text, dn);
         }

@@ -96,7 +96,7 @@ namespace System.DirectoryServices.ActiveDirectory
 
 namespace System.DirectoryServices
 {
-    public class DirectoryEntry
+    public class DirectoryEntry : IDisposable
     {
         private Dictionary<string, object> account;
         public PropertyCollection Properties;
@@ -108,6 +108,13 @@ namespace System.DirectoryServices
             DomainController server = Domain.current.DomainControllers.Find(dc => dc.Name == parts[0]);
             account = server.accounts.Find(a => (string)a["distinguishedName"] == parts[1]);
             Properties = new PropertyCollection(account);
+        }
+
+        // drops the binding; the entry can't be used after this
+        public void Dispose()
+        {
+            account = null;
+            Properties = null;
         }
 
         // writes the values set since the last commit to this controller's copy
@@ -186,7 +193,7 @@ namespace System.DirectoryServices
         }
     }
 
-    public class DirectorySearcher
+    public class DirectorySearcher : IDisposable
     {
         private string attribute, value;
 
@@ -197,6 +204,9 @@ namespace System.DirectoryServices
             attribute = parts[0];
             value = parts[1];
         }
+
+        // binds to nothing until FindOne, so there is nothing to drop
+        public void Dispose() { }
 
         // searches the first controller that answers; values match without regard to case, as in LDAP
         public SearchResult FindOne()
