@@ -230,6 +230,8 @@ namespace DCLockoutStatus
                 // With n of 0 this gives the same 1600/1601 date that datestring shows as "Never".
                 lockout_time = DateTime.FromFileTime(n);
             }
+            else    // never locked out
+                user_state = ADState.Unlocked;
 
             if (user.Properties.Contains("badPwdCount")) {
                 // badPwdCount is kept on each DC and is not replicated, so counts differ between

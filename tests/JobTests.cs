@@ -68,7 +68,9 @@ public class JobTests
         DateTime locked = DateTime.FromFileTime(134420583000000000);
         Assert.All(column(form, lockout), cell => Assert.Equal(locked.ToShortDateString() + " " + locked.ToShortTimeString(), cell));
 
-        form = target("asmith");
+        // asmith, never locked out, has no lockoutTime
+        form.user_box.Text = "asmith";
+        form.select_button.PerformClick();
         Assert.Equal(new[] { "Not Locked", "Not Locked", "Not Locked" }, column(form, state));
         Assert.Equal(new[] { "Never", "Never", "Never" }, column(form, last_bad));
         Assert.Equal(new[] { "N/A", "N/A", "N/A" }, column(form, lockout));
