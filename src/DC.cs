@@ -170,9 +170,7 @@ namespace DCLockoutStatus
             if (server == null)
                 return "not connected.";
 
-            string os_version = "OS Version: " + server.OSVersion + ", IP Address: " + server.IPAddress;
-
-            return os_version;
+            return "OS Version: " + server.OSVersion + ", IP Address: " + server.IPAddress;
         }
 
         public void target(string u_name, string u_DN)
