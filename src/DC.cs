@@ -306,7 +306,7 @@ namespace DCLockoutStatus
                    // Assumes the row was built by init_li with eight sub-items; fewer would throw
                    // ArgumentOutOfRangeException.
                    myview.SubItems[2].Text = "Locked";
-                   myview.SubItems[3].Text = bad_pwd_count.ToString();
+                   myview.SubItems[3].Text = bad_pwd_count;
                    myview.SubItems[4].Text = datestring(last_bad_pwd);
                    myview.SubItems[5].Text = datestring(pwd_last_set);
                    myview.SubItems[6].Text = datestring(lockout_time);
@@ -314,7 +314,7 @@ namespace DCLockoutStatus
                     break;
                 case ADState.Unlocked:
                    myview.SubItems[2].Text = "Not Locked";
-                   myview.SubItems[3].Text = bad_pwd_count.ToString();
+                   myview.SubItems[3].Text = bad_pwd_count;
                    myview.SubItems[4].Text = datestring(last_bad_pwd);
                    myview.SubItems[5].Text = datestring(pwd_last_set);
                    myview.SubItems[6].Text = "N/A";
