@@ -51,7 +51,7 @@ namespace System.DirectoryServices.ActiveDirectory
     public class DomainController
     {
         // attributes kept as FILETIME numbers and handed out as IADsLargeInteger
-        internal static readonly string[] large = { "badPasswordTime", "pwdLastSet", "lockoutTime" };
+        internal static readonly string[] large_integers = { "badPasswordTime", "pwdLastSet", "lockoutTime" };
 
         public string Name, OSVersion, IPAddress;
         internal bool down;
@@ -71,7 +71,7 @@ namespace System.DirectoryServices.ActiveDirectory
                 Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
                 foreach (XAttribute a in account.Attributes()) {
                     string name = a.Name.LocalName;
-                    if (large.Contains(name))
+                    if (large_integers.Contains(name))
                         values[name] = long.Parse(a.Value);
                     else if (name == "badPwdCount")
                         values[name] = int.Parse(a.Value);
@@ -122,7 +122,7 @@ namespace System.DirectoryServices
         {
             foreach (KeyValuePair<string, object> change in Properties.changes) {
                 object value = change.Value;
-                if (DomainController.large.Contains(change.Key, StringComparer.OrdinalIgnoreCase)) {
+                if (DomainController.large_integers.Contains(change.Key, StringComparer.OrdinalIgnoreCase)) {
                     long n = Convert.ToInt64(value);
                     // -1 in pwdLastSet stamps the current time, but only over a stored 0
                     if (n == -1 && string.Equals(change.Key, "pwdLastSet", StringComparison.OrdinalIgnoreCase))
